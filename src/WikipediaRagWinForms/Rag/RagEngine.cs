@@ -560,6 +560,7 @@ namespace WikipediaRagWinForms.Rag
             // Fakten per Callback melden
             StringBuilder sbFacts = new StringBuilder();
             sbFacts.AppendLine("--- Strukturierte Fakten (Wikidata) ---");
+            int headerLength = sbFacts.Length;
 
             // Any language other than en or es falls back to the German label and description.
             string lbl = targetLang switch
@@ -605,7 +606,7 @@ namespace WikipediaRagWinForms.Rag
                 sbFacts.AppendLine("Geburtsdatum: " + WikidataClient.FormatGermanDate(facts.BirthDate));
 
             // GUI einmalig
-            if (sbFacts.ToString().Trim().Length > 30)
+            if (sbFacts.Length > headerLength)
             {
                 sbFacts.AppendLine();
                 onChunk(sbFacts.ToString());
@@ -738,7 +739,7 @@ namespace WikipediaRagWinForms.Rag
 
                     "REGELN:\n" +
                     "- Antworte ausschließlich basierend auf dem bereitgestellten Text.\n" +
-                    "- Maximal {_cfg.MaxSentences} Sätze.\n" +
+                    $"- Maximal {_cfg.MaxSentences} Sätze.\n" +
                     "- Formuliere die Informationen knapp und sachlich, aber NICHT wortwörtlich aus dem Original.\n" +
                     "- Verwende keine Sätze oder Formulierungen wortwörtlich aus dem Kontext.\n" +
                     "- Schreibe genau EINEN klaren, kompakten Absatz.\n" +

@@ -34,6 +34,7 @@ namespace WikipediaRagWinForms.Services
     public class WikidataClient
     {
         private readonly HttpClient _http;
+        private readonly string _baseUrl = (Environment.GetEnvironmentVariable("WIKIDATA_URL") ?? "https://www.wikidata.org").TrimEnd('/');
 
         public WikidataClient()
         {
@@ -48,7 +49,7 @@ namespace WikipediaRagWinForms.Services
         /// Never throws: a timeout, cancellation, network error or non-success status all come back
         /// as an empty string. Callers must treat "" as "no data".
         /// </summary>
-        private async Task<string> SafeGetAsync(string url, CancellationToken token)
+        internal static async Task<string> SafeGetAsync(HttpClient http, string url, CancellationToken token)
         {
             CancellationTokenSource? cts = null;
 
@@ -59,7 +60,7 @@ namespace WikipediaRagWinForms.Services
                 // fires. It matches the client timeout.
                 cts.CancelAfter(3000);
 
-                var resp = await _http.GetAsync(url, cts.Token).ConfigureAwait(false);
+                var resp = await http.GetAsync(url, cts.Token).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
                     return "";
 
@@ -118,11 +119,11 @@ namespace WikipediaRagWinForms.Services
         private async Task<string> SearchQidSingleAsync(string searchTerm, CancellationToken token)
         {
             var url =
-                "https://www.wikidata.org/w/api.php" +
+                _baseUrl + "/w/api.php" +
                 "?action=wbsearchentities&format=json&language=de&search=" +
                 Uri.EscapeDataString(searchTerm);
 
-            var json = await SafeGetAsync(url, token);
+            var json = await SafeGetAsync(_http, url, token);
             if (string.IsNullOrWhiteSpace(json))
                 return "";
 
@@ -144,11 +145,11 @@ namespace WikipediaRagWinForms.Services
         private async Task<JObject?> LoadEntityAsync(string qid, CancellationToken token)
         {
             var url =
-                "https://www.wikidata.org/w/api.php" +
+                _baseUrl + "/w/api.php" +
                 "?action=wbgetentities&format=json&ids=" +
                 Uri.EscapeDataString(qid);
 
-            var json = await SafeGetAsync(url, token);
+            var json = await SafeGetAsync(_http, url, token);
             if (string.IsNullOrWhiteSpace(json))
                 return null;
 
@@ -343,11 +344,11 @@ namespace WikipediaRagWinForms.Services
                 return "";
 
             var url =
-                "https://www.wikidata.org/w/api.php" +
+                _baseUrl + "/w/api.php" +
                 "?action=wbgetentities&format=json&props=labels&languages=de|en|es&ids=" +
                 Uri.EscapeDataString(qid);
 
-            var json = await SafeGetAsync(url, token);
+            var json = await SafeGetAsync(_http, url, token);
             if (string.IsNullOrWhiteSpace(json))
                 return "";
 
