@@ -87,17 +87,23 @@ namespace WikipediaRagWinForms.Tests
             Assert.Equal(verified, Between(output, "--- Übersetzung/Translation/Traducción ---", "KI-Antwort:"));
         }
 
-        [Fact]
-        public async Task Cancel_EndsTheRunningQuestion()
+        // Abbruch beim Fakten-Block (nächste Anfrage) und beim ersten gestreamten Wort der Antwort
+        [Theory]
+        [InlineData(1)]
+        [InlineData(3)]
+        public async Task Cancel_EndsTheRunningQuestion(int cancelAtChunk)
         {
             var cts = new CancellationTokenSource();
-            var ollama = new OllamaClient();
-            var engine = new RagEngine(new WikipediaOnlineClient(), ollama);
+            var engine = new RagEngine(new WikipediaOnlineClient(), new OllamaClient());
             int chunks = 0;
 
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                engine.AskStreamAsync("Merz Bundeskanzler", "llama3.1", "de", _ => { chunks++; cts.Cancel(); }, cts.Token));
-            Assert.Equal(1, chunks);
+                engine.AskStreamAsync("Merz Bundeskanzler", "llama3.1", "de", _ =>
+                {
+                    if (++chunks == cancelAtChunk)
+                        cts.Cancel();
+                }, cts.Token));
+            Assert.Equal(cancelAtChunk, chunks);
         }
 
         [Fact]

@@ -52,7 +52,6 @@ namespace WikipediaRagWinForms.Services
                         string? line;
                         while ((line = await reader.ReadLineAsync()) != null)
                         {
-                            token.ThrowIfCancellationRequested();
                             if (string.IsNullOrWhiteSpace(line))
                                 continue;
 
@@ -62,11 +61,15 @@ namespace WikipediaRagWinForms.Services
                                 onToken(piece);
                             if ((bool?)part["done"] == true)
                                 break;
+
+                            // Vor dem nächsten Lesen prüfen: die Verbindung ist dann schon geschlossen
+                            token.ThrowIfCancellationRequested();
                         }
                     }
-                    catch (Exception) when (token.IsCancellationRequested)
+                    catch (Exception)
                     {
-                        throw new OperationCanceledException(token);
+                        token.ThrowIfCancellationRequested();
+                        throw;
                     }
                 }
             }
@@ -101,8 +104,9 @@ namespace WikipediaRagWinForms.Services
                 resp.Dispose();
                 return null;
             }
-            catch (Exception) when (!token.IsCancellationRequested)
+            catch (Exception)
             {
+                token.ThrowIfCancellationRequested();
                 return null;
             }
         }
