@@ -19,17 +19,22 @@ namespace WikipediaRagWinForms.Tests
 
         public StandInFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
+            int port = FreePort();
             _server = new StandInServer(port);
             foreach (var name in new[] { "WIKIPEDIA_URL", "WIKIDATA_URL", "OLLAMA_HOST" })
                 Environment.SetEnvironmentVariable(name, $"http://127.0.0.1:{port}");
         }
 
         public void Dispose() => _server.Dispose();
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
     }
 
     public class RagEngineTests : IClassFixture<StandInFixture>
@@ -39,12 +44,13 @@ namespace WikipediaRagWinForms.Tests
         }
 
         // Wie MainForm: ein Wikipedia-Client, ein Ollama-Client mit dem gewählten Modell, eine RagEngine
-        private static async Task<string> AskAsync(string question, string model, string language, CancellationToken token = default)
+        private static async Task<string> AskAsync(string question, string model, string language, OllamaClient? ollama = null)
         {
-            var ollama = new OllamaClient { Model = model };
+            ollama ??= new OllamaClient();
+            ollama.Model = model;
             var engine = new RagEngine(new WikipediaOnlineClient(), ollama);
             var output = new StringBuilder();
-            await engine.AskStreamAsync(question, model, language, chunk => output.Append(chunk), token);
+            await engine.AskStreamAsync(question, model, language, chunk => output.Append(chunk), CancellationToken.None);
             return output.ToString();
         }
 
@@ -124,12 +130,22 @@ namespace WikipediaRagWinForms.Tests
         }
 
         [Fact]
-        public async Task UnknownQuestionAndQwenModel()
+        public async Task UnknownQuestion_AbsentModelServer_AndQwenModel()
         {
             string unknown = await AskAsync("Quantenchromodynamik", "llama3.1", "de");
             Assert.Contains("--- Strukturierte Fakten (Wikidata): Keine Daten gefunden ---", unknown);
             Assert.Contains("Wikipedia: Keine passenden Artikel gefunden.", unknown);
             Assert.DoesNotContain("Antwort:", unknown);
+
+            // Ohne Ollama-Server: Frage statt Suchbegriffen, Abschnitte ungeordnet, leere Antwort, kein Fehler
+            string host = Environment.GetEnvironmentVariable("OLLAMA_HOST");
+            Environment.SetEnvironmentVariable("OLLAMA_HOST", $"http://127.0.0.1:{StandInFixture.FreePort()}");
+            var absent = new OllamaClient();
+            Environment.SetEnvironmentVariable("OLLAMA_HOST", host);
+            string noModel = await AskAsync("Merz Bundeskanzler", "llama3.1", "de", absent);
+            Assert.Contains("Verwendete Artikel:", noModel);
+            Assert.Empty(Between(noModel, "Antwort:", "--- Faktenprüfung (Deutsch) ---"));
+            Assert.Contains("Gesamt:", noModel);
 
             // Qwen fragt keinen Moderator: die ganze Frage ist der einzige Suchbegriff, also ein Artikel
             string qwen = await AskAsync("Merz Bundeskanzler", "qwen2.5", "de");
