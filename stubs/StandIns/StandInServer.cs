@@ -156,7 +156,7 @@ namespace StandIns
         private JToken? FindArticle(string title) =>
             _articles.FirstOrDefault(a => string.Equals((string?)a["title"], title, StringComparison.OrdinalIgnoreCase));
 
-        // Bester Artikel nach Suchwörtern (ab 3 Zeichen); ein Treffer im Titel zählt doppelt
+        // Bester Artikel, der alle Suchwörter (ab 3 Zeichen) enthält; ein Treffer im Titel zählt doppelt
         private JToken? SearchArticle(string term)
         {
             var words = Words(term).Where(w => w.Length >= 3).Distinct().ToList();
@@ -166,6 +166,8 @@ namespace StandIns
             {
                 var titleWords = new HashSet<string>(Words((string)article["title"]!));
                 var textWords = new HashSet<string>(article["paragraphs"]!.SelectMany(p => Words((string)p!)));
+                if (!words.All(w => titleWords.Contains(w) || textWords.Contains(w)))
+                    continue;
                 int score = words.Sum(w => titleWords.Contains(w) ? 2 : textWords.Contains(w) ? 1 : 0);
                 if (score > bestScore)
                 {

@@ -63,12 +63,14 @@ namespace WikipediaRagWinForms.Tests
         [Fact]
         public async Task German_ShowsFactsArticlesAnswerFactCheckAndTimings()
         {
-            string output = await AskAsync("Merz Bundeskanzler", "llama3.1", "de");
+            // Amtsbegriff vorn: Wikidata sucht nach dem Namen
+            string output = await AskAsync("Bundeskanzler Merz", "llama3.1", "de");
 
             Assert.Contains("Bezeichnung: Friedrich Merz", output);
             Assert.Contains("Position(en):", output);
             Assert.Contains(" - Mitglied des Deutschen Bundestages", output);
             Assert.Contains("Amtsbeginn: 06. Mai 2025", output);
+            Assert.DoesNotContain("Amtsende", output);
             Assert.Contains("Vorgänger: Olaf Scholz", output);
             Assert.Contains("Geburtsdatum: 11. November 1955", output);
             Assert.Contains("Verwendete Artikel:", output);

@@ -543,8 +543,8 @@ namespace WikipediaRagWinForms.Rag
             // Zeitstempel voranstellen
             string today = DateTime.Now.ToString("dd.MM.yyyy");
 
-            // The date prefix goes into qFinal, which feeds the self-check, the moderator and the
-            // article filter; ranking and the answer prompt use questionDe without it.
+            // The date prefix goes into qFinal, which feeds the self-check and the article filter;
+            // the moderator, ranking and the answer prompt use questionDe without it.
             string qFinal = $"[Datum: {today}] " + questionDe;
 
             Debug.WriteLine("qFinal = " + qFinal);
@@ -640,7 +640,7 @@ namespace WikipediaRagWinForms.Rag
             swWiki.Start();
 
             // 2) Moderatorbasierte Suchbegriffe
-            var terms = await GetSearchTermsFromModeratorAsync(qFinal, model, token);
+            var terms = await GetSearchTermsFromModeratorAsync(questionDe, model, token);
 
             // 3) Wikipedia-Artikel sammeln
             var articles = await RetrieveArticlesAsync(qFinal, terms, token);

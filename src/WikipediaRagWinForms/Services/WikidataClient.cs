@@ -97,17 +97,23 @@ namespace WikipediaRagWinForms.Services
                 lower.Contains("präsident") ||
                 lower.Contains("minister"))
             {
-                // Only the first word is retried. For example, "Scholz Bundeskanzler" falls back
-                // to "Scholz". Because the entries are split only on spaces and the term was
-                // trimmed, the array always has at least one element.
-                var firstWord = term.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
+                // The first word is retried. For example, "Scholz Bundeskanzler" falls back
+                // to "Scholz". When the first word is the office itself, the rest is retried:
+                // "Bundeskanzler Olaf Scholz" falls back to "Olaf Scholz". Because the entries are
+                // split only on spaces and the term was trimmed, the array always has at least
+                // one element.
+                var words = term.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                var firstLower = words[0].ToLowerInvariant();
+                var retryTerm = firstLower.Contains("kanzler") || firstLower.Contains("präsident") || firstLower.Contains("minister")
+                    ? string.Join(" ", words, 1, words.Length - 1)
+                    : words[0];
 
                 // Skips the retry when the term is a single word, since that search has already
                 // failed.
-                if (!string.IsNullOrWhiteSpace(firstWord) &&
-                    !firstWord.Equals(term, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(retryTerm) &&
+                    !retryTerm.Equals(term, StringComparison.OrdinalIgnoreCase))
                 {
-                    qid = await SearchQidSingleAsync(firstWord, token);
+                    qid = await SearchQidSingleAsync(retryTerm, token);
                     if (!string.IsNullOrEmpty(qid))
                         return qid;
                 }
@@ -243,7 +249,11 @@ namespace WikipediaRagWinForms.Services
                             {
                                 var t = (string?)qStart[0]?["datavalue"]?["value"]?["time"];
                                 if (!string.IsNullOrWhiteSpace(t))
+                                {
+                                    // Neue Amtszeit: ein Amtsende früherer Ämter gilt nicht mehr
                                     facts.StartTime = NormalizeTimeString(t);
+                                    facts.EndTime = null;
+                                }
                             }
 
                             var qEnd = qualifiers["P582"]; // end time
