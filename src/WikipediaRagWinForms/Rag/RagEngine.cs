@@ -295,7 +295,7 @@ namespace WikipediaRagWinForms.Rag
                             int dist = LevenshteinDistance(qw, st);
                             // With a distance limit of 2 and tokens as short as 3 characters,
                             // short words match easily; "haus" and "hat" are distance 2 apart.
-                            if (dist <= 2)  // 1–2 Tippfehler erlauben (W1: tolerant, aber nicht blind)
+                            if (dist <= 2)  // 1–2 Tippfehler erlauben (tolerant, aber nicht blind)
                             {
                                 softMatch = true;
                                 break;
