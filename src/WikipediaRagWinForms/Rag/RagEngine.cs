@@ -22,7 +22,7 @@ namespace WikipediaRagWinForms.Rag
         {
             _wiki = wiki;
             _ollama = ollama;
-            System.Diagnostics.Debug.WriteLine(_cfg.Dump());
+            Debug.WriteLine(_cfg.Dump());
         }
 
         // -------------------------------------------------------------------
